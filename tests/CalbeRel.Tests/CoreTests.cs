@@ -43,6 +43,23 @@ public class CoreTests
         Assert.Equal("cuda", Judge(true, "NVIDIA GeForce RTX 4090", "570.86.10"));
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task A_stopped_engine_ends_in_OperationCanceledException_and_a_missing_one_in_minus_one()
+    {
+        await Assert.ThrowsAsync<OperationCanceledException>(() => Engine.RunAsync(new[] { "thumbs" }, _ => { }, new CancellationToken(true)));
+        var python = Paths.Python + ".away";
+        File.Move(Paths.Python, python);
+        try
+        {
+            Assert.Equal(-1, await Engine.RunAsync(new[] { "where" }, _ => { }));
+            Assert.Null(await Engine.AskAsync("info", new[] { "info" }));
+        }
+        finally
+        {
+            File.Move(python, Paths.Python);
+        }
+    }
+
     [Fact]
     public void Start_exe_self_test_looks_for_App_CalbeRel_exe_beside_it()
     {
