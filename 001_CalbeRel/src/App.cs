@@ -40,7 +40,6 @@ public sealed class App : Application
         Style<Button>("act", (TemplatedControl.PaddingProperty, new Thickness(16, 9)), (TemplatedControl.FontWeightProperty, FontWeight.SemiBold));
         Style<Button>("run", (TemplatedControl.BackgroundProperty, Color("#2E6B3F")));
         Style<Button>("small", (TemplatedControl.PaddingProperty, new Thickness(9, 4)), (TemplatedControl.FontSizeProperty, 11.0));
-        Style<ToggleButton>("small", (TemplatedControl.PaddingProperty, new Thickness(9, 4)), (TemplatedControl.FontSizeProperty, 11.0));
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -57,7 +56,7 @@ public sealed class App : Application
 
     private void Style<T>(string? style, params (AvaloniaProperty Property, object Value)[] setters) where T : Control
     {
-        var rule = new Style(s => style == null ? s.OfType<T>() : s.OfType<T>().Class(style));
+        var rule = new Style(s => style == null ? s.Is<T>() : s.Is<T>().Class(style));
         foreach (var (property, value) in setters) rule.Setters.Add(new Setter(property, value));
         Styles.Add(rule);
     }
