@@ -34,9 +34,11 @@ public sealed class AboutView : UserControl
     /// </summary>
     private void UpdateLockup()
     {
+        var old = _lockup.Source as Bitmap;
         _lockup.Source = Load(ActualThemeVariant == ThemeVariant.Light
             ? "Briterel_Lockup_Light_1800.png"
             : "Briterel_Lockup_Dark_1800.png");
+        old?.Dispose();
     }
 
     /// <summary>
@@ -47,7 +49,8 @@ public sealed class AboutView : UserControl
     {
         try
         {
-            return new Bitmap(AssetLoader.Open(new Uri("avares://CalbeRel/Assets/brand/" + name)));
+            using var stream = AssetLoader.Open(new Uri("avares://CalbeRel/Assets/brand/" + name));
+            return new Bitmap(stream);
         }
         catch
         {
