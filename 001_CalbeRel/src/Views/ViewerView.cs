@@ -147,12 +147,17 @@ public sealed class ViewerView : UserControl
         var area = new PixelRect(inner.X - Around, inner.Y - Around, Side + 2 * Around, Side + 2 * Around);
         _cell.Inner = inner;
         _cell.Area = area;
+        var old = _cell.Image;
         _cell.Image = Compose(area);
+        old?.Dispose();
         _overview.View = area;
         _overview.InvalidateVisual();
     }
 
-    /// <summary>The area put together from the tiles; drawn a second time in screen blend when lightened.</summary>
+    /// <summary>
+    /// The area put together from the tiles, a new bitmap each time, which ShowCell releases when
+    /// the next one replaces it; drawn a second time in screen blend when lightened.
+    /// </summary>
     private Bitmap? Compose(PixelRect area)
     {
         if (_picture is not { Pyramid.Length: > 0 } picture) return null;
