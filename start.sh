@@ -5,8 +5,8 @@
 set -e
 cd "$(dirname "$0")"
 root="$(realpath -m "${1:-dist/CalbeRel}")"
-dotnet build 001_CalbeRel -c Release -o "$root/App"
-dotnet build 002_part -c Release -o "$root"
+dotnet build CalbeRel -c Release -o "$root/App"
+dotnet build Start -c Release -o "$root"
 cp -r stubs/system_core stubs/*.sh "$root/"
 cd "$root"
 run='mono Start.exe && sleep 2 && while pgrep -f "$PWD/App/CalbeRel.exe" >/dev/null; do sleep 1; done'

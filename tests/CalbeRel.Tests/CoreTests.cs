@@ -63,7 +63,7 @@ public class CoreTests
     [Fact]
     public void Start_exe_self_test_looks_for_App_CalbeRel_exe_beside_it()
     {
-        var start = Directory.GetFiles(Path.Combine(Folder.Repo, "002_part", "bin"), "Start.exe", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTime).Last();
+        var start = Directory.GetFiles(Path.Combine(Folder.Repo, "Start", "bin"), "Start.exe", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTime).Last();
         var folder = Directory.CreateTempSubdirectory().FullName;
         File.Copy(start, Path.Combine(folder, "Start.exe"));
         int SelfTest()
