@@ -79,7 +79,7 @@ public sealed class CellCanvas : Control
 
     private Typeface Face
         => new(Application.Current?.TryGetResource("FontUi", ActualThemeVariant, out var fonts) == true
-                   && fonts is FontFamily fonted ? fonted : FontFamily.Default,
+                   && fonts is FontFamily family ? family : FontFamily.Default,
                weight: FontWeight.SemiBold);
 
     public override void Render(DrawingContext context)

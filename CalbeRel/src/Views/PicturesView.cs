@@ -349,11 +349,11 @@ public sealed class PicturesView : UserControl
             // example, a 1000×600 room with 4 columns, 3 rows and Aspect 1.5 gives (600 − 6) / 3 =
             // 198 and (1000 − 9) / 4 / 1.5 ≈ 165.2. The cell becomes 165 high and floor(247.5) =
             // 247 wide.
-            double width = System.Math.Min((room.Height - Gap * (Rows - 1)) / Rows, (room.Width - Gap * (Columns - 1)) / Columns / Aspect);
+            double height = System.Math.Min((room.Height - Gap * (Rows - 1)) / Rows, (room.Width - Gap * (Columns - 1)) / Columns / Aspect);
             // The 24-pixel floor keeps tiles readable in a tiny room, but then the map can be
             // larger than the room. Flooring keeps cell edges on whole pixels.
-            width = System.Math.Max(24, System.Math.Floor(width));
-            return new Size(System.Math.Floor(width * Aspect), width);
+            height = System.Math.Max(24, System.Math.Floor(height));
+            return new Size(System.Math.Floor(height * Aspect), height);
         }
 
         protected override Size MeasureOverride(Size availableSize)

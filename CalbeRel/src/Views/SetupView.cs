@@ -297,15 +297,15 @@ public sealed class SetupView : UserControl
                 e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
             var python = File.Exists(Paths.Python);
-            var torch = doctor is { } d ? S(d, "torch") : "";
-            var device = doctor is { } d2 ? S(d2, "device") : "";
-            var card = doctor is { } d3 ? S(d3, "card") : "";
-            var net = doctor is { } d4 ? S(d4, "net") : "";
+            var torch = doctor is null ? "" : S(doctor.Value, "torch");
+            var device = doctor is null ? "" : S(doctor.Value, "device");
+            var card = doctor is null ? "" : S(doctor.Value, "card");
+            var net = doctor is null ? "" : S(doctor.Value, "net");
             // A library counts as missing when the doctor reply has no non-empty string for it;
             // with no reply at all every library is listed, though that list is shown only when
             // the engine answered.
             var modules = new[] { "numpy", "opencv", "pillow", "openpyxl" }
-                .Where(name => doctor is { } d5 ? S(d5, name).Length == 0 : true)
+                .Where(name => doctor is null || S(doctor.Value, name).Length == 0)
                 .ToList();
 
             _machine.Children.Clear();
@@ -436,10 +436,10 @@ public sealed class SetupView : UserControl
             // Ready needs a full environment, a network, and, on a CUDA machine, PyTorch actually
             // running on the card. On a machine without a usable NVIDIA card the device is not
             // checked.
-            var ready2 = full && net.Length > 0 && (!cuda || device == "cuda");
+            var ready = full && net.Length > 0 && (!cuda || device == "cuda");
             // The order matters: an incomplete environment is reported before the CUDA mismatch,
             // and the last branch is reached only when the network is what is missing.
-            _summary.Text = ready2 ? Lang.T("Всё на месте: можно считать") :
+            _summary.Text = ready ? Lang.T("Всё на месте: можно считать") :
                 !full ? Lang.T("Движок не установлен") :
                 cuda && device != "cuda" ? Lang.T("Движок работает, но не всё на месте") :
                 Lang.T("Движок установлен. Обученной сети нет: считать пока нечем");
