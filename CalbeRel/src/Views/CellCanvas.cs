@@ -124,10 +124,10 @@ public sealed class CellCanvas : Control
                 {
                     // Patches are 240 picture pixels square; those wholly outside the area are
                     // skipped, partial ones are drawn and clipped by the push above.
-                    if (patch.X >= _area.Right || patch.Y >= _area.Bottom || patch.X + 240 <= _area.X || patch.Y + 240 <= _area.Y)
+                    if (patch.X >= _area.Right || patch.Y >= _area.Bottom || patch.X + ViewerView.Side <= _area.X || patch.Y + ViewerView.Side <= _area.Y)
                         continue;
 
-                    var box = new Rect(ToScreen(patch.X, patch.Y), ToScreen(patch.X + 240, patch.Y + 240));
+                    var box = new Rect(ToScreen(patch.X, patch.Y), ToScreen(patch.X + ViewerView.Side, patch.Y + ViewerView.Side));
 
                     context.DrawRectangle(null, new Pen(Brushes.Black, 3.5), box);
                     context.DrawRectangle(null, new Pen(Ink("Run"), 2, new DashStyle(new double[] { 5, 3 }, 0)), box);

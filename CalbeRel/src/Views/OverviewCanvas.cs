@@ -104,8 +104,8 @@ public sealed class OverviewCanvas : Control
             {
                 // Each patch is drawn as a 240-pixel square from its corner; at least 5 screen
                 // pixels so it stays visible when zoomed out.
-                var side = Math.Max(5, 240 * scale);
-                var center = new Point(origin.X + (patch.X + 120) * scale, origin.Y + (patch.Y + 120) * scale);
+                var side = Math.Max(5, ViewerView.Side * scale);
+                var center = new Point(origin.X + (patch.X + ViewerView.Side / 2) * scale, origin.Y + (patch.Y + ViewerView.Side / 2) * scale);
                 var box = new Rect(center.X - side / 2, center.Y - side / 2, side, side);
                 // A wide black stroke under the thin coloured one keeps the outline visible on
                 // both light and dark ground.

@@ -22,7 +22,7 @@ namespace CalbeRel.Views;
 public sealed class ViewerView : UserControl
 {
     /// <summary>The side of a cell and of a patch, in picture pixels.</summary>
-    private const int Side = 240;
+    internal const int Side = 240;
     /// <summary>How much of the picture around the cell is shown, dimmed.</summary>
     private const int Around = 60;
     /// <summary>The side of the engine's tiles.</summary>
