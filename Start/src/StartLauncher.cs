@@ -8,11 +8,10 @@ internal static class StartLauncher
     [STAThread]
     private static int Main(string[] args)
     {
-        string baseDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(
+        string appRoot = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar
         );
-        string appRoot = baseDirectory;
         // Nested Combine calls rather than the params overload, which .NET Framework 3.5 lacks.
         string target = Path.Combine(Path.Combine(appRoot, "App"), "CalbeRel.exe");
 

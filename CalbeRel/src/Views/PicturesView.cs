@@ -164,7 +164,7 @@ public sealed class PicturesView : UserControl
         var count = run?.Cars(picture.Name, Session.Settings.Least);
         if (count != null)
         {
-            var net = new TextBlock { Text = Core.Lang.F("сеть: {0}", (int)count), FontSize = 10 };
+            var net = new TextBlock { Text = Core.Lang.F("сеть: {0}", count), FontSize = 10 };
             Ui.Ink(net, "Quasar");
             lines.Children.Add(net);
         }

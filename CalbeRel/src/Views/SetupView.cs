@@ -67,7 +67,7 @@ public sealed class SetupView : UserControl
         var update = Ui.Card("УСТАНОВИТЬ", Ui.VStack(10,
             Ui.Wrap(_installNeeded),
             Ui.Rule(),
-            Ui.Wrap(_parts.Select(p => (Control)p.Button).ToArray())),
+            Ui.Wrap(_parts.Select(p => p.Button).ToArray())),
             "Каждая кнопка скачивает и ставит свою часть в папку программы и перед загрузкой спрашивает. Ход установки виден в журнале; её можно остановить кнопкой СТОП и запустить заново.");
 
         var grid = new Grid
