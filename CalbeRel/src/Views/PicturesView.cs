@@ -30,8 +30,8 @@ public sealed class PicturesView : UserControl
     public PicturesView()
     {
         var area = new Grid { Children = { _map, _empty } };
-        var scroller = new Border { Padding = new Thickness(10), Child = area };
-        scroller.Classes.Add("card");
+        var card = new Border { Padding = new Thickness(10), Child = area };
+        card.Classes.Add("card");
 
         _empty.HorizontalAlignment = HorizontalAlignment.Center;
         _empty.VerticalAlignment = VerticalAlignment.Center;
@@ -48,9 +48,9 @@ public sealed class PicturesView : UserControl
             ColumnSpacing = 10,
             Margin = new Thickness(14, 12, 14, 12),
         };
-        Grid.SetColumn(scroller, 0);
+        Grid.SetColumn(card, 0);
         Grid.SetColumn(right, 1);
-        grid.Children.Add(scroller);
+        grid.Children.Add(card);
         grid.Children.Add(right);
 
         Content = grid;
